@@ -450,8 +450,10 @@ static void Deliver(Instance *in, const MailType *Mail)
     FreqCntIntf_DecodeMail(Mail, text, &color);
     if (in->Cfg & CFG_LOG_MAILS_TO_LOG)
         Log(in, FREQCNTINTF_LOGENTRY_MAILTRACE, text, color);
+    if (!(in->Cfg & CFG_LOG_MAILS_TO_FILE))
+        return;
     snprintf(path, sizeof path, "FreqCntIntf_%s.log", in->Name);
-    if ((in->Cfg & CFG_LOG_MAILS_TO_FILE) && (file = fopen(path, "a"))) {
+    if ((file = fopen(path, "a"))) {
         fprintf(file, "%s\n", text);
         fclose(file);
     }
@@ -740,6 +742,7 @@ static MailType Request(Instance *in, uint16_t Primitive, const Args *a)
 {
     Counter *c = &in->Cnt;
     uint8_t res = ALVOVIK2300_ERROR_NONE;
+    const char *setting;
     MailType m;
 
     memset(&m, 0, sizeof m);
@@ -834,8 +837,8 @@ static MailType Request(Instance *in, uint16_t Primitive, const Args *a)
         }
         break;
     case FREQCNT_GET_TEMPERATURE_CFM:
-        if (getenv("FREQCNT_SIM_TEMPERATURE_C"))
-            m.GetTemperatureCfm.Temperature = atof(getenv("FREQCNT_SIM_TEMPERATURE_C"));
+        if ((setting = getenv("FREQCNT_SIM_TEMPERATURE_C")))
+            m.GetTemperatureCfm.Temperature = atof(setting);
         else
             res = ALVOVIK2300_ERROR_NO_SENSOR;
         break;
