@@ -414,9 +414,9 @@ namespace ALVOVIK.BelriNex
             /// <returns>Cfm mail struct</returns>
             public WriteUserdataCfmType WriteUserdata(byte Addr, byte ByteCount, UserDataType Data)
             {
-                // Widening a byte to ushort cannot overflow, but it limits this blocking overload
-                // to addresses 0 through 255, while ReadUserdata accepts a full ushort.
-                return Externs.FreqCntWriteUserdata_Blocking(_instanceNumber, Convert.ToUInt16(Addr), ByteCount, Data);
+                // The byte address limits this blocking overload to addresses 0 through 255,
+                // while ReadUserdata accepts a full ushort.
+                return Externs.FreqCntWriteUserdata_Blocking(_instanceNumber, Addr, ByteCount, Data);
             }
 
             /// <summary>
@@ -540,7 +540,7 @@ namespace ALVOVIK.BelriNex
             /// <returns>Cfm mail struct</returns>
             public SetSerialnoCfmType SetSerialno(bool SetPrimary, uint SerialNo)
             {
-                return Externs.FreqCntSetSerialno_Blocking(_instanceNumber, SetPrimary.ToByte(), Convert.ToUInt32(SerialNo));
+                return Externs.FreqCntSetSerialno_Blocking(_instanceNumber, SetPrimary.ToByte(), SerialNo);
             }
 
             /// <summary>
@@ -807,7 +807,7 @@ namespace ALVOVIK.BelriNex
             /// <param name="SerialNo">The serial number to set</param>
             public void SetSerialno(bool SetPrimary, uint SerialNo)
             {
-                Externs.SendFreqCntSetSerialnoReq(_instanceNumber, SetPrimary.ToByte(), Convert.ToUInt32(SerialNo));
+                Externs.SendFreqCntSetSerialnoReq(_instanceNumber, SetPrimary.ToByte(), SerialNo);
             }
             /// <summary>
             /// Reads back the current serial numbers.
@@ -1118,7 +1118,7 @@ namespace ALVOVIK.BelriNex
                 // The native side writes the assigned instance number through this pointer to a
                 // local byte. Convert.ToUInt16 throws OverflowException for a port above 65535
                 // before any native call is made.
-                ErrorType rslt = Externs.FreqCntIntf_Init(&inst, instanceName, PortServerName, Convert.ToUInt16(UartComPort), Convert.ToUInt16(maxBlockTime));
+                ErrorType rslt = Externs.FreqCntIntf_Init(&inst, instanceName, PortServerName, Convert.ToUInt16(UartComPort), maxBlockTime);
                 // The instance number is stored and passed to the parent even when rslt is an
                 // error, so a failed Init can still leave a non-zero number behind.
                 _instanceNumber = inst;
