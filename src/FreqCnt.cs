@@ -442,7 +442,7 @@ namespace ALVOVIK.BelriNex
 
                 var retStruct = new GetStatusCfmType
                 {
-                    // recreate StatusFields bitfield struct from uint
+                    // recreate the StatusType bitfield struct from the uint
                     Status = new StatusType { Value = tmp.Status },
                     // copy the other fields
                     Primitive = tmp.Primitive,
@@ -1075,7 +1075,7 @@ namespace ALVOVIK.BelriNex
             /// Sets the path of the DLL to use for external calls
             /// </summary>
             /// <param name="path">The path to set</param>
-            /// <returns>Return value of kernell32::_LoadLibrary</returns>
+            /// <returns>Return value of kernel32's LoadLibrary</returns>
             public IntPtr  SetFreqCntDllPath(string path)
             {
                 // A trailing backslash is added only when it is missing, so "C:\x" and "C:\x\"
