@@ -438,18 +438,17 @@ namespace ALVOVIK.BelriNex
             {
                 // The native struct carries Status as a plain integer. It is rebuilt here into the
                 // managed bitfield type, and the remaining fields are copied one by one.
-                var tmp = Externs.FreqCntGetStatus_Blocking(_instanceNumber);
+                var nativeCfm = Externs.FreqCntGetStatus_Blocking(_instanceNumber);
 
-                var retStruct = new GetStatusCfmType
+                return new GetStatusCfmType
                 {
                     // recreate the StatusType bitfield struct from the uint
-                    Status = new StatusType { Value = tmp.Status },
+                    Status = new StatusType { Value = nativeCfm.Status },
                     // copy the other fields
-                    Primitive = tmp.Primitive,
-                    InstNo = tmp.InstNo,
-                    ErrorCode = tmp.ErrorCode
+                    Primitive = nativeCfm.Primitive,
+                    InstNo = nativeCfm.InstNo,
+                    ErrorCode = nativeCfm.ErrorCode
                 };
-                return retStruct;
             }
 
             /// <summary>
